@@ -445,8 +445,9 @@ namespace AccountMigrationManagement
                     // Enforce the require password change
                     try
                     {
-                        // Uses the SID returned by CreateUser in this same pass through the loop.
-                        _lfdsManager.RequirePasswordReset(createUserResult.SID);
+                        // UpdateAccountState stored the directory SID in LFDSSID, so this also
+                        // finishes a user that an earlier run left at LfdsAccountCreated.
+                        _lfdsManager.RequirePasswordReset(user.LFDSSID);
                         _appStateManager.UpdateAccountState(user.LFSSID, TrusteeStatus.LfdsAccountMigrated);
                     }
                     catch (Exception exc)

@@ -82,7 +82,7 @@ namespace LfsManagement
                         userDictionary.Add(id, sid);
                         if (!isUser)
                         {
-                            var group = new GroupData(trusteeName, sid, id, isDefault: false);
+                            var group = new GroupData(trusteeName, sid, id, partial: false);
                             using (var groupDatabTable = new DataTable())
                             {
                                 AssignMemberlistToGroupData(group, groupDatabTable);
@@ -115,7 +115,7 @@ namespace LfsManagement
                             userPrivilege,
                             userStatus,
                             attributes,
-                            isDefault: false));
+                            partial: false));
                         }
                     }
                 }
