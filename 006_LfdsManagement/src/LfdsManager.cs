@@ -61,9 +61,11 @@ namespace LfdsManagement
             //get settings obj (if resuming)
             if (_appStateManager.IsExecutionResumed)
             {
-                // A resumed run reuses the saved settings. Otherwise the new object is stored in
-                // the app state at once, so later changes to it are kept there.
+                // A resumed run reuses the saved settings, the target organization among them.
+                // Otherwise the new object is stored in the app state at once, so later changes to
+                // it are kept there.
                 _lfdsSettings = _appStateManager.LfdsConfig;
+                _organizationId = _lfdsSettings.organizationId;
             }
             else
             {
@@ -218,6 +220,7 @@ namespace LfdsManagement
         public void SetOrganizationId(int orgId)
         {
             _organizationId = orgId;
+            _lfdsSettings.organizationId = orgId;
         }
 
         /// <summary>

@@ -78,6 +78,21 @@ namespace AccountMigration.Tests
             Assert.Equal(new[] { DirectoryServerFile.CarolSid }, east[1].Users.Select(u => u.SID));
         }
 
+        [Fact]
+        public void AResumedRunKeepsTheSavedTargetOrganization()
+        {
+            _migration.SignIn(3);
+            var before = StateFiles();
+            _migration.AppState.Save(true);
+            _stateFiles.Add(NewStateFile(before));
+
+            var resumed = new Migration(resumeFrom: _stateFiles[0]);
+            resumed.Lfds.Connect(DirectoryServerFile.ServerName, false);
+            resumed.Lfds.Login("Main", "Sales", "admin", "pw", false);
+
+            Assert.Equal(new[] { "Root/Sales", "Root/Sales/East" }, resumed.Lfds.GetTrusteesWithinOrganization().Select(o => o.OrganizationPath));
+        }
+
         private Tuple<ObservableCollection<DuplicateNameModel>, ObservableCollection<DuplicateNameModel>> FindDuplicates()
         {
             _migration.SignIn(3);

@@ -82,9 +82,14 @@ namespace AccountMigration.Tests
         internal readonly LfdsManager Lfds;
         internal readonly AccountMigrationManager<AccountState> Manager;
 
-        internal Migration()
+        /// <param name="resumeFrom">A state file to resume, before the other managers are made.</param>
+        internal Migration(string resumeFrom = null)
         {
             AppState = new AppStateManager<AccountState>(Accounts, Trace, new CacheIO());
+            if (resumeFrom != null)
+            {
+                AppState.Init(resumeFrom);
+            }
             Lfds = new LfdsManager(AppState, Trace);
             Manager = new AccountMigrationManager<AccountState>(new LfsManager(Trace), Lfds, AppState, Trace, Accounts);
         }

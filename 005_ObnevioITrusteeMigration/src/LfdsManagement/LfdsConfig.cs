@@ -13,6 +13,10 @@ namespace Obnevio.ITrusteeMigration.LfdsManagement
         public bool useWinlogin;
         public string username;
         public string loginOrganization;
+        /// <summary>
+        /// The target organization.
+        /// </summary>
+        public int organizationId;
         public ObservableCollection<OrganizationData> organizations = new ObservableCollection<OrganizationData>();
     }
 }
