@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Unity.Attributes;
+using Unity;
 using Obnevio.ITrusteeMigration.AppStateManagement;
 using Obnevio.ITrusteeMigration;
 using System.Runtime.Remoting;
