@@ -82,12 +82,20 @@ namespace Obnevio.LicenseManager.LMO.LicenseManagerService
 
         public User[] GetUsersByContainer(string token, LicenseDatabase database, int containerId)
         {
-            return Read(token, database, r => r.Users.Where(u => FindOrganization(r, containerId).ID == u.ContainerID).Select(Copy).ToArray());
+            return Read(token, database, r =>
+            {
+                var organization = FindOrganization(r, containerId);
+                return r.Users.Where(u => u.ContainerID == organization.ID).Select(Copy).ToArray();
+            });
         }
 
         public Group[] GetGroupsByContainer(string token, LicenseDatabase database, int containerId)
         {
-            return Read(token, database, r => r.Groups.Where(g => FindOrganization(r, containerId).ID == g.ContainerID).ToArray());
+            return Read(token, database, r =>
+            {
+                var organization = FindOrganization(r, containerId);
+                return r.Groups.Where(g => g.ContainerID == organization.ID).ToArray();
+            });
         }
 
         public User GetUser(string token, LicenseDatabase database, string sid)
@@ -245,7 +253,11 @@ namespace Obnevio.LicenseManager.LMO.LicenseManagerService
 
         public ADGSRule[] GetADGSRulesByIdentityProvider(string token, LicenseDatabase database, int id)
         {
-            return Read(token, database, r => r.ADGSRules.Where(rule => FindProvider(r, id).ID == rule.IdentityProviderID).ToArray());
+            return Read(token, database, r =>
+            {
+                var provider = FindProvider(r, id);
+                return r.ADGSRules.Where(rule => rule.IdentityProviderID == provider.ID).ToArray();
+            });
         }
 
         public SamlSettings GetSamlSettings(string token, LicenseDatabase database, int id)
