@@ -159,7 +159,8 @@ namespace LfdsManagement
                 if (rootNode != null)
                 {
                     var orgRoot = new OrganizationData();
-                    // Every call adds another root to the saved settings rather than replacing it.
+                    // Each call replaces the saved root, so a second call gives one tree, not two.
+                    _lfdsSettings.organizations.Clear();
                     _lfdsSettings.organizations.Add(orgRoot);
                     orgRoot.ID = rootNode.ID;
                     orgRoot.Name = rootNode.Name;
@@ -456,7 +457,7 @@ namespace LfdsManagement
                                   /*IgnorePasswordExpiration*/
                                   | (singleUser.IgnorePasswordExpiration ? UserFlags.IgnoreExpiration : 0)
                                   /*PasswordCanChange*/
-                                  | (singleUser.LockPassword ? UserFlags.PasswordCanChange : 0)
+                                  | (singleUser.LockPassword ? 0 : UserFlags.PasswordCanChange)
                                   /*AccountDisabled*/
                                   | (singleUser.IsDisabled ? UserFlags.AccountDisabled : 0)
                                   )).ToString();

@@ -62,6 +62,7 @@ namespace AccountMigration.Tests
             _migration.Lfds.Connect(DirectoryServerFile.ServerName, false);
             _migration.Lfds.Login("Main", "(Sales)", "admin", "pw", false);
 
+            _migration.Lfds.GetOrganizations();
             var root = _migration.Lfds.GetOrganizations().Single();
             Assert.Equal("Root", root.Name);
             Assert.Equal(new[] { "Sales", "Support" }, root.Children.Select(o => o.Name));
@@ -170,7 +171,7 @@ namespace AccountMigration.Tests
             var team = new GroupData("team", "0x03", 12);
             team.GroupMembersSID.AddRange(new[] { "0x01", "0x" + BitConverter.ToString(foreignSidBytes).Replace("-", "") });
             _migration.SignIn(3);
-            _migration.Manager.init(new LfsTrustees { Users = new List<UserData> { alice, User("0x02", 11, "bob") }, Groups = new List<GroupData> { team } });
+            _migration.Manager.init(new LfsTrustees { Users = new List<UserData> { alice, User("0x02", 11, "bob", trusteeFlags: 0x10) }, Groups = new List<GroupData> { team } });
 
             DoWork();
 
@@ -184,7 +185,10 @@ namespace AccountMigration.Tests
             Assert.Equal("Ops", (string)createdAlice["Attributes"]["Dept"]);
             Assert.False(aliceState.IsLicensed);
             Assert.Equal(new[] { "alice@corp.example", "a.smith@corp.example" }, aliceState.Emails);
-            Assert.Equal(-1, (int)realm["Users"].Single(u => (string)u["Name"] == "bob")["PasswordUsesLeft"]);
+            Assert.Contains("PasswordCanChange", (string)createdAlice["Flags"]);
+            var createdBob = realm["Users"].Single(u => (string)u["Name"] == "bob");
+            Assert.Equal(-1, (int)createdBob["PasswordUsesLeft"]);
+            Assert.DoesNotContain("PasswordCanChange", (string)createdBob["Flags"]);
             var createdTeam = realm["Groups"].Single(g => (string)g["Name"] == "team");
             Assert.Equal(new[] { aliceState.LFDSSID, "S-1-5-21-5-6-7-500" }, createdTeam["Members"].Select(m => (string)m));
             Assert.All(_migration.Accounts, account =>
