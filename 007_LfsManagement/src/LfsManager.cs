@@ -347,7 +347,7 @@ namespace LfsManagement
                     if (attributes.ContainsKey(attrRow["attr_name"].ToString().ToLower()) &&
                         !string.IsNullOrWhiteSpace(attrRow["attr_val"] as string))
                     {
-                        var attrName = (string)attrRow["attr_name"];
+                        var attrName = ((string)attrRow["attr_name"]).ToLower();
                         string value = attrRow["attr_val"] is System.DBNull ? null : (string)attrRow["attr_val"];
                         attributes[attrName] = value;
                     }
@@ -442,16 +442,20 @@ namespace LfsManagement
             List<string> tableNames = new List<string>();
             if (!_isSql)
             {
-                DbCommand cmd = _dbConnection.CreateCommand();
-                // Oracle keeps unquoted table names in uppercase in its dictionary, which is why
-                // uppercase literals are matched here. The SQL Server batch checks for the wopi
-                // tables itself through INFORMATION_SCHEMA, so this list is only filled and used
-                // for Oracle.
-                cmd.CommandText = "SELECT table_name FROM all_tables WHERE table_name IN ('WOPI_AT','WOPI_USER_INFO')";
-                var reader = cmd.ExecuteReader();
-                while (reader.Read())
+                using (DbCommand cmd = _dbConnection.CreateCommand())
                 {
-                    tableNames.Add(reader.GetString(0));
+                    // Oracle keeps unquoted table names in uppercase in its dictionary, which is why
+                    // uppercase literals are matched here. The SQL Server batch checks for the wopi
+                    // tables itself through INFORMATION_SCHEMA, so this list is only filled and used
+                    // for Oracle.
+                    cmd.CommandText = "SELECT table_name FROM all_tables WHERE table_name IN ('WOPI_AT','WOPI_USER_INFO')";
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            tableNames.Add(reader.GetString(0));
+                        }
+                    }
                 }
             }
 
@@ -811,7 +815,12 @@ namespace LfsManagement
                 }
 
                 var value = "ImagePath";
-                var binaryPath = rk.GetValue(value).ToString();
+                string binaryPath;
+                // The key is closed once its value is read.
+                using (rk)
+                {
+                    binaryPath = rk.GetValue(value).ToString();
+                }
                 // ImagePath is expected to be a quoted executable path. Cutting at the last
                 // backslash and then dropping the first character turns "C:\Svc\LFS\lfs.exe",
                 // wrapped in quotes, into C:\Svc\LFS. Any arguments after the quoted path are cut
