@@ -95,6 +95,7 @@ namespace Presentation
                     base.RenamedUsername = value;
                     NotifyPropertyChanged(nameof(RenamedUsername));
                     NotifyPropertyChanged("LfdsUserName");
+                    NotifyPropertyChanged(nameof(DupActionDescription));
                 }
             }
         }
@@ -109,7 +110,8 @@ namespace Presentation
             {
                 if (value != (base.TrusteeStatus == TrusteeStatus.Exclude))
                 {
-                    base.TrusteeStatus = value
+                    // Through the override, so the status change reaches the view and the progress.
+                    TrusteeStatus = value
                         ? TrusteeStatus.Exclude
                         : TrusteeStatus.NotYetMigrated;
 
@@ -157,6 +159,7 @@ namespace Presentation
                 {
                     base.DupAction = value;
                     NotifyPropertyChanged(nameof(DupAction));
+                    NotifyPropertyChanged(nameof(DupActionDescription));
                 }
             }
         }

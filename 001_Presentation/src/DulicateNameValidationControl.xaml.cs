@@ -183,9 +183,9 @@ namespace Presentation
                 foreach (var item in curSource)
                 {
                     item.IsValid = true;
-                    // Every row needs an action, and a Rename row also needs a non-empty new name.
+                    // Every row needs an action, and a Rename row also needs a non-blank new name.
                     // Actions are compared as strings.
-                    if (item.Action == null || item.Action == "Rename" && string.IsNullOrEmpty(item.NewName))
+                    if (item.Action == null || item.Action == "Rename" && string.IsNullOrWhiteSpace(item.NewName))
                     {
                         item.IsValid = false;
                         isAllSuccess = false;

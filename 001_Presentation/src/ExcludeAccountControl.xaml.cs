@@ -159,12 +159,10 @@ namespace Presentation
             // When keepAdmin checkbox is toggled
             if (e.PropertyName == nameof(CacheEntryModel.IsExcluded))
             {
-                foreach(CacheEntryModel entryModel in CacheEntryModels)
-                {
-                    // Every entry is resynced from its own IsExcluded flag, not just the sender.
-                    // Any status other than Exclude or Uncreated is overwritten here.
-                    entryModel.TrusteeStatus = entryModel.IsExcluded ? TrusteeStatus.Exclude : TrusteeStatus.Uncreated;
-                }
+                // Only the toggled entry is resynced from its own IsExcluded flag, so the other
+                // entries keep their statuses.
+                CacheEntryModel entryModel = (CacheEntryModel)sender;
+                entryModel.TrusteeStatus = entryModel.IsExcluded ? TrusteeStatus.Exclude : TrusteeStatus.Uncreated;
                 validateAdminSelection();
             }
         }

@@ -289,7 +289,7 @@ namespace Presentation
                         allConnected = false;
                         bor.BorderThickness = new Thickness(2);
                         bor.BorderBrush = Brushes.Red;
-                        DisplayMessage(exception.Message + "\n" + exception.InnerException.Message, Brushes.Red, l);
+                        DisplayMessage(exception.Message + "\n" + exception.InnerException?.Message, Brushes.Red, l);
                     }
                 }
             }

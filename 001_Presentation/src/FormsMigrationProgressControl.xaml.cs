@@ -62,6 +62,8 @@ namespace Presentation
 
         public void StartMigration(object sender, RoutedEventArgs e)
         {
+            // Disabled while the run goes on, so a second click cannot start a second worker.
+            this.start.IsEnabled = false;
             var migrationBackgroundWorker = new BackgroundWorker();
             migrationBackgroundWorker.RunWorkerCompleted += RunWorkerCompleted;
             migrationBackgroundWorker.ProgressChanged += ProgressChanged;
@@ -72,8 +74,8 @@ namespace Presentation
         }
         private void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // A failure in DoWork surfaces here on the UI thread; start stays enabled and exit
-            // stays disabled.
+            // A failure in DoWork surfaces here on the UI thread and goes to the app's handler;
+            // start and exit stay disabled.
             if (e.Error != null)
             {
                 throw e.Error;

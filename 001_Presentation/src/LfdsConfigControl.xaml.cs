@@ -492,7 +492,6 @@ namespace Presentation
                     // This replaces the tree bound to the cached organizations with a fresh list
                     // from the server.
                     GetOrganizations();
-                    DisplayMessage(Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_SelectTargetOrg, Brushes.Green, messageLabel);
                 }
                 loadOrgSpinner.Visibility = Visibility.Hidden;
                 orgLoaded.Visibility = Visibility.Visible;
@@ -549,6 +548,8 @@ namespace Presentation
                 // logged, and the login controls stay disabled from the successful login.
                 organization.ItemsSource = _lfdsManager.GetOrganizations();
                 organization.IsEnabled = true;
+                // Shown only once the tree has loaded, so a failure's message is not replaced.
+                DisplayMessage(Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_SelectTargetOrg, Brushes.Green, messageLabel);
             }
             catch (Exception ex)
             {
