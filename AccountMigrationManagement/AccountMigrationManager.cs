@@ -496,7 +496,7 @@ namespace AccountMigrationManagement
 
                     // Users and groups which already have an Lfds account
                     var lfdsSidList = _accountStates.Where(entry => entry.TrusteeStatus >= TrusteeStatus.LfdsAccountCreated &&
-                                                              (int)entry.TrusteeStatus < 6 &&
+                                                              entry.TrusteeStatus < TrusteeStatus.Exclude &&
                                                               lfGroupData.GroupMembersSID.Contains(entry.LFSSID)).Select(entry => entry.LFDSSID).ToList();
 
                     // Add members without an account state, saved in DB as binary array
@@ -523,9 +523,8 @@ namespace AccountMigrationManagement
             var accountEntries = accEntries.Where(entry => entry.TrusteeStatus >= TrusteeStatus.LfdsAccountMigrated);
             // The SID is overridden before the local account is deleted, and both steps run in one
             // pass, so an entry can finish here when its status is updated between them.
-            foreach (var currentTrust in accountEntries)
+            foreach (var currentEntry in accountEntries)
             {
-                var currentEntry = (AccountState)currentTrust;
                 if (currentEntry.TrusteeStatus == TrusteeStatus.LfdsAccountMigrated)
                 {
                     try

@@ -74,7 +74,7 @@ namespace AppStateManager
             // below Completed, so the enum's numeric order decides which statuses count as
             // finished.
             var appStateIsComplete = _appState.FormsSync &&
-                                     !fileCache.AccountStates.Any(ce => (int)ce.TrusteeStatus < (int)TrusteeStatus.Completed);
+                                     !fileCache.AccountStates.Any(ce => ce.TrusteeStatus < TrusteeStatus.Completed);
             _traceManager.Data(Resources.AppStateMgr_RetrievingAppState_Success, _appState);
             return appStateIsComplete;
         }
@@ -96,7 +96,7 @@ namespace AppStateManager
                 // forms databases than there are configs.
                 var validFileCache = fileCache.LfsConfig != null &&
                                      fileCache.LfdsConfig != null &&
-                                     (fileCache.AccountStates.Any(ce => (int)ce.TrusteeStatus >= (int)TrusteeStatus.None && (int)ce.TrusteeStatus < (int)TrusteeStatus.Completed) ||
+                                     (fileCache.AccountStates.Any(ce => ce.TrusteeStatus >= TrusteeStatus.None && ce.TrusteeStatus < TrusteeStatus.Completed) ||
                                       (fileCache.FormsSync && (fileCache.FormsConfigs == null || fileCache.FormsConfigs.Count == 0)) ||
                                       (fileCache.FormsSync && fileCache.FormsConfigs.Count > 0 &&
                                                                fileCache.AccountStates.Any(ce => ce.TrusteeStatus == TrusteeStatus.Completed &&
@@ -228,7 +228,7 @@ namespace AppStateManager
                     // Entries at or past Creating are left untouched so a resumed run keeps
                     // accounts already being created. Earlier entries take fresh source data and
                     // drop merge, rename and email decisions so those are worked out again.
-                    if ((int)existingCacheEntry.TrusteeStatus < (int)TrusteeStatus.Creating)
+                    if (existingCacheEntry.TrusteeStatus < TrusteeStatus.Creating)
                     {
                         existingCacheEntry.TrusteeId = user.TrusteeId;
                         existingCacheEntry.Username = user.UserName;
@@ -287,7 +287,7 @@ namespace AppStateManager
                     _traceManager.Verbose(
                         string.Format(Resources.AppStateMgr_SyncLfsGroupsToAppState_Found, existingCacheEntry.TrusteeStatus));
                     // Groups never get Skip, and their conflicting emails are not reset.
-                    if ((int)existingCacheEntry.TrusteeStatus < (int)TrusteeStatus.Creating)
+                    if (existingCacheEntry.TrusteeStatus < TrusteeStatus.Creating)
                     {
                         existingCacheEntry.TrusteeId = group.GroupTrusteeId;
                         existingCacheEntry.Username = group.GroupName;

@@ -451,7 +451,7 @@ namespace LfdsManagement
             // UsesPassword and UsesDerivedPassword are always set. The other flags follow the
             // user's properties.
             flags.Value =
-                ((UserFlags)(
+                (
                                   /*User enabled*/UserFlags.UsesPassword
                                   | UserFlags.UsesDerivedPassword
                                   /*IgnorePasswordExpiration*/
@@ -460,7 +460,7 @@ namespace LfdsManagement
                                   | (singleUser.LockPassword ? 0 : UserFlags.PasswordCanChange)
                                   /*AccountDisabled*/
                                   | (singleUser.IsDisabled ? UserFlags.AccountDisabled : 0)
-                                  )).ToString();
+                                  ).ToString();
 
             user.Attributes.Append(username);
             user.Attributes.Append(containerId);

@@ -156,7 +156,7 @@ namespace Presentation
             // Binding to this control makes the XAML fields show the cached settings.
             this.DataContext = this;
 
-            UnityContainer container = (UnityContainer)App.container;
+            IUnityContainer container = App.container;
             // The cast only works while the container maps ILfdsManager to LfdsManager. Any other
             // mapping throws InvalidCastException.
             _lfdsManager = (LfdsManager)container.Resolve<ILfdsManager>();
