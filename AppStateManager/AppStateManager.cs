@@ -105,14 +105,13 @@ namespace AppStateManager
                 if (validFileCache)
                 {
                     var fileName = Path.GetFileNameWithoutExtension(file);
-                    AppState<T> appState = DeserializeCacheFromFile(file);
 
-                    LfsConfig lfsConfig = appState.LfsConfig;
-                    LfdsConfig lfdsConfig = appState.LfdsConfig;
+                    LfsConfig lfsConfig = fileCache.LfsConfig;
+                    LfdsConfig lfdsConfig = fileCache.LfdsConfig;
 
                     // Parentheses are stripped for display, so "(Sales)" becomes "Sales" in
                     // "server.db.Sales". A null organization leaves the last segment empty.
-                    var targetOrg = appState.LfdsConfig.loginOrganization?.Replace("(", string.Empty).Replace(")", string.Empty);
+                    var targetOrg = lfdsConfig.loginOrganization?.Replace("(", string.Empty).Replace(")", string.Empty);
 
                     cacheFiles.Add(new AppStateFileInfo
                     {
@@ -393,8 +392,7 @@ namespace AppStateManager
         /// </summary>
         private string GetFilePathFromFilename(string filename)
         {
-            var file = $"{filename}.json";
-            return Path.Combine(_cacheDir, file);
+            return Path.Combine(_cacheDir, $"{filename}.json");
         }
 
         /// <summary>

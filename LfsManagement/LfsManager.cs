@@ -306,10 +306,9 @@ namespace LfsManagement
         private Dictionary<string, string> GetAttributes(string sid)
         {
             // Dictionary with all default attributes
-            Dictionary<string, string> attributes = null;
             // Keys are stored in lowercase so that attr_name can be matched case-insensitively. A
             // default attribute that has no row, or only a blank value, keeps null.
-            attributes = new List<string> { "[FORMS]Email", "[Workflow]E-mail" }.ToDictionary(attributeKey => attributeKey.ToLower(), attributeKey => (string)null);
+            Dictionary<string, string> attributes = new List<string> { "[FORMS]Email", "[Workflow]E-mail" }.ToDictionary(attributeKey => attributeKey.ToLower(), attributeKey => (string)null);
             // The attribute table is queried by the binary SID, so the hex string is converted
             // back to its bytes.
             var byteSid = ConvertHexToByteArray(sid);
@@ -814,12 +813,11 @@ namespace LfsManagement
                     throw new Exception(string.Format(Resources.LfsManager_GetLfsRegistryKey_Failure, registryPath));
                 }
 
-                var value = "ImagePath";
                 string binaryPath;
                 // The key is closed once its value is read.
                 using (rk)
                 {
-                    binaryPath = rk.GetValue(value).ToString();
+                    binaryPath = rk.GetValue("ImagePath").ToString();
                 }
                 // ImagePath is expected to be a quoted executable path. Cutting at the last
                 // backslash and then dropping the first character turns "C:\Svc\LFS\lfs.exe",

@@ -411,9 +411,8 @@ namespace Presentation
             
             if (fieldMissing)
             {
-                string message = Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_Trace_RequiredFields_Message;
                 _traceManager.Warning(Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_Trace_FailedConnectionMissingInputs);
-                DisplayMessage(message, Brushes.Red, messageLabel);
+                DisplayMessage(Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_Trace_RequiredFields_Message, Brushes.Red, messageLabel);
                 return;
             }
 

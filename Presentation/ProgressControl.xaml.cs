@@ -37,10 +37,6 @@ namespace Presentation
             CacheEntryModels = App.container.Resolve<IList<CacheEntryModel>>() as CacheEntryModels;
             migrationWorker = App.container.Resolve<IAccountMigrationManager>();
             InitializeComponent();
-            // The results are discarded; both configs are read here only for whatever their
-            // getters do.
-            _ = appStateManager.LfsConfig;
-            _ = appStateManager.LfdsConfig;
         }
 
         public ProgressControl(WizardWindow wizardWindow) : this()
