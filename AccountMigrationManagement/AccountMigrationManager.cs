@@ -82,10 +82,10 @@ namespace AccountMigrationManagement
         /// Returns true when the name contains a single quote, double quote, asterisk or question
         /// mark, or ends with a dollar sign. Callers treat true as an invalid name.
         /// </summary>
-        private static bool ValidateWithNamingRule(string Name)
+        private static bool BreaksNamingRule(string name)
         {
             Regex re = new Regex("['\"\\*\\?]|\\$$");
-            return re.IsMatch(Name);
+            return re.IsMatch(name);
         }
         /// <summary>
         /// DuplicateNameValidation here to split duplicate name Users,Groups into two collections
@@ -105,7 +105,7 @@ namespace AccountMigrationManagement
                     // The name check sits inside the loop, so an invalid name is reported with the
                     // first organization's path. With no organizations, no entry is produced at
                     // all.
-                    if (ValidateWithNamingRule(user.Username))
+                    if (BreaksNamingRule(user.Username))
                     {
                         dupUserList.Add(new DuplicateNameModel
                         {
@@ -160,7 +160,7 @@ namespace AccountMigrationManagement
             {
                 foreach (OrganizationMemberData orgData in _lfdsOrgData)
                 {
-                    if (ValidateWithNamingRule(group.Username))
+                    if (BreaksNamingRule(group.Username))
                     {
                         dupGroupList.Add(new DuplicateNameModel
                         {

@@ -650,10 +650,10 @@ namespace LfdsManagement
             {
                 // The cast assumes the SID belongs to a ObnevioUser. Any other type throws
                 // InvalidCastException, which is logged and rethrown.
-                ObnevioUser _lfdsUser = (ObnevioUser)_lfdsDb.GetUser(lfdsSid);
+                ObnevioUser lfdsUser = (ObnevioUser)_lfdsDb.GetUser(lfdsSid);
                 // With zero password uses left, the change takes effect only after Update.
-                _lfdsUser.PasswordUsesLeft = 0;
-                _lfdsUser.Update();
+                lfdsUser.PasswordUsesLeft = 0;
+                lfdsUser.Update();
 
                 _traceManager.Verbose(Resources.LfdsManager_UpdatingPassReset_Success);
             }

@@ -83,9 +83,9 @@ namespace LfsManagement
                         if (!isUser)
                         {
                             var group = new GroupData(trusteeName, sid, id, partial: false);
-                            using (var groupDatabTable = new DataTable())
+                            using (var groupDataTable = new DataTable())
                             {
-                                AssignMemberlistToGroupData(group, groupDatabTable);
+                                AssignMemberlistToGroupData(group, groupDataTable);
                                 // key is TrusteeId
                                 groupDictionary.Add(group.GroupTrusteeId, group);
                                 // Groups get no attributes, privilege or license status. The using
@@ -125,17 +125,17 @@ namespace LfsManagement
                 // This must run after the trustee loop, because it looks up groups by trustee id
                 // in the finished dictionary. It appends directory-side SIDs from trusted_group to
                 // the same GroupMembersSID list that already holds the local member SIDs.
-                QueryLdapAndDoaminGroup(groupDictionary);
+                QueryLdapAndDomainGroup(groupDictionary);
             }
             catch (Exception ex)
             {
                 // The original message is appended to the resource text, and the original
                 // exception is kept as the inner exception. The same object is traced and then
                 // rethrown.
-                var exceptionMessage = new Exception(string.Format(Resources.LfsManager_ReadingTrusteeData_Exception + Environment.NewLine +
-                                                                    ex.Message), ex);
-                _traceManager.Error(exceptionMessage);
-                throw exceptionMessage;
+                var exception = new Exception(string.Format(Resources.LfsManager_ReadingTrusteeData_Exception + Environment.NewLine +
+                                                             ex.Message), ex);
+                _traceManager.Error(exception);
+                throw exception;
             }
             _traceManager.Verbose(Resources.LfsManager_ReadingTrusteesData_Success);
             return new LfsTrustees
@@ -164,9 +164,9 @@ namespace LfsManagement
             }
         }
 
-        private void QueryLdapAndDoaminGroup(Dictionary<int, GroupData> groupDictionary)
+        private void QueryLdapAndDomainGroup(Dictionary<int, GroupData> groupDictionary)
         {
-            using (var trustedGroupDatabTable = new DataTable())
+            using (var trustedGroupDataTable = new DataTable())
             {
                 // Get LDAP and Domain Group SID
                 var sqlCommand = "SELECT * from trusted_group";
@@ -175,7 +175,7 @@ namespace LfsManagement
                     using (var sqlcmd = new SqlCommand(sqlCommand, (SqlConnection)_dbConnection))
                     using (var da = new SqlDataAdapter(sqlcmd))
                     {
-                        da.Fill(trustedGroupDatabTable);
+                        da.Fill(trustedGroupDataTable);
                     }
                 }
                 else
@@ -184,12 +184,12 @@ namespace LfsManagement
                     using (var oracleCmd = new OracleCommand(sqlCommand, (OracleConnection)_dbConnection))
                     using (var da = new OracleDataAdapter(oracleCmd))
                     {
-                        da.Fill(trustedGroupDatabTable);
+                        da.Fill(trustedGroupDataTable);
                     }
                 }
 
                 // Assign LDAP and Domain Group SID to GroupData.
-                foreach (DataRow row in trustedGroupDatabTable.Rows)
+                foreach (DataRow row in trustedGroupDataTable.Rows)
                 {
                     var trusteeId = int.Parse(row["trustee_id"].ToString());
                     groupDictionary[trusteeId].GroupMembersSID.Add(ConvertByteToHex((byte[])row["sid"]));
@@ -243,7 +243,7 @@ namespace LfsManagement
         /// The member ids are appended to groupData.GroupMembersID. SQL Server returns member_id as
         /// int, while the Oracle value is parsed from its string form.
         /// </summary>
-        private void AssignMemberlistToGroupData(GroupData groupData, DataTable groupDatabTable)
+        private void AssignMemberlistToGroupData(GroupData groupData, DataTable groupDataTable)
         {
             if (_isSql)
             {
@@ -253,8 +253,8 @@ namespace LfsManagement
                     sqlcmd.Parameters.AddWithValue("@groupId", groupData.GroupTrusteeId);
                     using (var da = new SqlDataAdapter(sqlcmd))
                     {
-                        da.Fill(groupDatabTable);
-                        foreach (DataRow row in groupDatabTable.Rows)
+                        da.Fill(groupDataTable);
+                        foreach (DataRow row in groupDataTable.Rows)
                         {
                             groupData.GroupMembersID.Add((int)row["member_id"]);
                         }
@@ -270,8 +270,8 @@ namespace LfsManagement
                     oracleCmd.Parameters.Add(new OracleParameter("groupId", groupData.GroupTrusteeId));
                     using (var da = new OracleDataAdapter(oracleCmd))
                     {
-                        da.Fill(groupDatabTable);
-                        foreach (DataRow row in groupDatabTable.Rows)
+                        da.Fill(groupDataTable);
+                        foreach (DataRow row in groupDataTable.Rows)
                         {
                             groupData.GroupMembersID.Add(int.Parse(row["member_id"].ToString()));
                         }
@@ -718,9 +718,9 @@ namespace LfsManagement
             if (string.IsNullOrEmpty(servicePath))
             {
                 // if failed to get service path, throw a new exception
-                var exeptionMessage = Resources.LfsManager_SQLiteNotFound;
-                _traceManager.Error(exeptionMessage);
-                throw new Exception(exeptionMessage);
+                var exceptionMessage = Resources.LfsManager_SQLiteNotFound;
+                _traceManager.Error(exceptionMessage);
+                throw new Exception(exceptionMessage);
             }
 
             // get config file

@@ -196,13 +196,13 @@ namespace Presentation
             return isAllSuccess;
         }
 
-        private static bool ValidateWithNamingRule(string Name)
+        private static bool BreaksNamingRule(string name)
         {
             // Returns true when the name breaks the rule: it contains ', ", * or ?, or it ends in
             // $. For example, "svc$" matches but "a$b" does not. Callers pass only non-blank
             // names.
             Regex regExpName = new Regex(@"['""\*\?]|\$$");
-            return regExpName.IsMatch(Name);
+            return regExpName.IsMatch(name);
         }
 
         /// <summary>
@@ -223,19 +223,19 @@ namespace Presentation
         /// <returns>true if succeed</returns>
         private bool ValidateNewNameHelper()
         {
-            // validation1 tracks forbidden characters and validation2 tracks names that are taken
-            // or repeated. The two flags choose which message is shown.
+            // namesFollowRule tracks forbidden characters and namesAvailable tracks names that are
+            // taken or repeated. The two flags choose which message is shown.
             this.ClearMessage(this.duplicateNameErrorLabel);
-            bool validation1 = true;
-            bool validation2 = true;
+            bool namesFollowRule = true;
+            bool namesAvailable = true;
 
-            foreach (var e in this._duplicateUserList)
+            foreach (var user in this._duplicateUserList)
             {
-                string newName = e.NewName;
-                e.IsValid = true; // assume success
+                string newName = user.NewName;
+                user.IsValid = true; // assume success
                 // Only user rows set to Rename are checked. Blank names are skipped here and
                 // rejected later by ValidateDuplicateNameView.
-                if (e.Action != "Rename")
+                if (user.Action != "Rename")
                 {
                     continue;
                 }
@@ -245,60 +245,60 @@ namespace Presentation
                 // the lists.
                 if (!string.IsNullOrEmpty(newName?.Trim()))
                 {
-                    if (ValidateWithNamingRule(e.NewName))
+                    if (BreaksNamingRule(user.NewName))
                     {
-                        e.IsValid = false;
-                        validation1 = false; // one of the name is not valid
+                        user.IsValid = false;
+                        namesFollowRule = false; // one of the name is not valid
                     }
                     else if (!_migrationWorker.ValidateNewName(newName)) // not available
                     {
-                        e.IsValid = false;
-                        validation2 = false; // one of the name is already existed
+                        user.IsValid = false;
+                        namesAvailable = false; // one of the name is already existed
                     }
                     else if (this._duplicateUserList.Count(u => u.Action == "Rename"
                         && u.NewName?.ToLower() == newName.ToLower()) +
                         this._duplicateGroupList.Count(u => u.NewName?.ToLower() == newName.ToLower()) > 1) // same name within list
                     {
-                        e.IsValid = false;
-                        validation2 = false; // confict with each other!
+                        user.IsValid = false;
+                        namesAvailable = false; // confict with each other!
                     }
                 }
             }
-            foreach (var i in this._duplicateGroupList)
+            foreach (var group in this._duplicateGroupList)
             {
-                string newName = i.NewName;
-                i.IsValid = true;   // assume success
+                string newName = group.NewName;
+                group.IsValid = true;   // assume success
                 if (!string.IsNullOrEmpty(newName?.Trim()))
                 {
-                    if (ValidateWithNamingRule(i.NewName))
+                    if (BreaksNamingRule(group.NewName))
                     {
-                        i.IsValid = false;
-                        validation1 = false; // one of the name is not valid
+                        group.IsValid = false;
+                        namesFollowRule = false; // one of the name is not valid
                     }
                     else if (!_migrationWorker.ValidateNewName(newName)) // not available
                     {
-                        i.IsValid = false;
-                        validation2 = false; // one of the name is already existed
+                        group.IsValid = false;
+                        namesAvailable = false; // one of the name is already existed
                     }
                     else if (this._duplicateUserList.Count(u => u.Action == "Rename" &&
                         u.NewName?.ToLower() == newName.ToLower()) +
                         this._duplicateGroupList.Count(u => u.NewName?.ToLower() == newName.ToLower()) > 1) // same name within list
                     {
-                        i.IsValid = false;
-                        validation2 = false; // confict with each other!
+                        group.IsValid = false;
+                        namesAvailable = false; // confict with each other!
                     }
                 }
             }
 
             // When both kinds of failure occur, both messages are shown on separate lines.
-            if (!validation2 || !validation1)
+            if (!namesAvailable || !namesFollowRule)
             {
-                if (validation1)
+                if (namesFollowRule)
                 {
                     this.DisplayMessage(Obnevio.ITrusteeMigration.Properties.Resources.WPF_DupNameVal_Message_NameAlreadyExists,
                         Brushes.Red, this.duplicateNameErrorLabel);
                 }
-                else if (validation2)
+                else if (namesAvailable)
                 {
                     this.DisplayMessage(Obnevio.ITrusteeMigration.Properties.Resources.WPF_DupNameVal_Message_NameNotValid,
                         Brushes.Red, this.duplicateNameErrorLabel);
@@ -311,7 +311,7 @@ namespace Presentation
                 }
             }
 
-            return validation2 && validation1;
+            return namesAvailable && namesFollowRule;
         }
 
         private void DisplayMessage(string text, Brush brush, System.Windows.Controls.Label label)

@@ -64,13 +64,13 @@ namespace Presentation
 
 
             //read trustees in the background
-            BackgroundWorker foreground = new BackgroundWorker();
+            BackgroundWorker worker = new BackgroundWorker();
             // The worker is started on the UI thread, so the completed handler runs there and may
             // update the spinner and grid.
-            foreground.RunWorkerCompleted += worker_RunWorkerInitCompleted;
-            foreground.WorkerReportsProgress = true;
-            foreground.DoWork += worker_DoWorkInit;
-            foreground.RunWorkerAsync(); //initial account read and lfsdata
+            worker.RunWorkerCompleted += worker_RunWorkerInitCompleted;
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += worker_DoWorkInit;
+            worker.RunWorkerAsync(); //initial account read and lfsdata
         }
 
         private void worker_DoWorkInit(object sender, DoWorkEventArgs e)

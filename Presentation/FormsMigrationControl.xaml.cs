@@ -298,15 +298,15 @@ namespace Presentation
             // all.
             if (hasConnectedAtLeastOnce && allConnected)
             {
-                foreach (UIElement UIElement in main.Children)
+                foreach (UIElement element in main.Children)
                 {
-                    Button btn = UIElement as Button;
+                    Button btn = element as Button;
                     if (btn != null)
                     {
                         btn.IsEnabled = false;
                     }
 
-                    Border bor = UIElement as Border;
+                    Border bor = element as Border;
                     if (bor != null)
                     {
                         // Disabling each Border locks every input inside it. Together with

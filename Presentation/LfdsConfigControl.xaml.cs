@@ -303,7 +303,7 @@ namespace Presentation
                 DisplayMessage(Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_Connect_Success, Brushes.Green, messageLabel);
                 // The server fields are locked after a successful connect so the database list and
                 // login always match the connected server.
-                connectButtton.IsEnabled = false;
+                connectButton.IsEnabled = false;
                 server.IsEnabled = false;
                 useSsl.IsEnabled = false;
                 // On a resumed run the login fields stay locked from the constructor and no
@@ -465,9 +465,9 @@ namespace Presentation
                 loadOrgSpinner.Visibility = Visibility.Hidden;
                 // The log gets a wrapped exception carrying the login failure message. The user
                 // sees the underlying messages.
-                Exception source = new Exception(Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_Login_Exception, e.Error);
+                Exception exception = new Exception(Obnevio.ITrusteeMigration.Properties.Resources.WPF_LfdsConfig_Login_Exception, e.Error);
                 DisplayMessage(e.Error.Message + "\n" + e.Error.InnerException?.Message, Brushes.Red, messageLabel);
-                _traceManager.Error(source);
+                _traceManager.Error(exception);
                 return;
             }
             else
@@ -478,7 +478,7 @@ namespace Presentation
                 userName.IsEnabled = false;
                 passWord.IsEnabled = false;
                 loginButton.IsEnabled = false;
-                connectButtton.IsEnabled = false;
+                connectButton.IsEnabled = false;
                 database.IsEnabled = false;
                 // On a resumed run the target organization comes from the saved state, so no tree
                 // is loaded and Next is enabled right away.

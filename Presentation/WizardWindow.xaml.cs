@@ -149,19 +149,19 @@ namespace Presentation
             {
                 // Returns null until the ItemsControl has generated its containers, as during the
                 // window constructor. Such items are skipped and keep their weight.
-                var UIElement = wizardSteps.ItemContainerGenerator.ContainerFromIndex(i);
-                if (UIElement != null)
+                var stepItem = wizardSteps.ItemContainerGenerator.ContainerFromIndex(i);
+                if (stepItem != null)
                 {
                     if (i == stepIndex - 1)
                     {
                         // FontWeight is inherited, so setting it on the item container reaches the
                         // text inside. For example, HighlightStep(7) bolds index 6, "Account
                         // Migration".
-                        UIElement.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
+                        stepItem.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
                     }
                     else
                     {
-                        UIElement.SetValue(TextBlock.FontWeightProperty, FontWeights.Regular);
+                        stepItem.SetValue(TextBlock.FontWeightProperty, FontWeights.Regular);
                     }
                 }
             }

@@ -15,19 +15,19 @@ namespace TraceManagement
             var localMachineFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
             string strAccountMigrationPath = @"Obnevio\Account Migration\Log";
-            string strBothMachinePath = Path.Combine(localMachineFolder, strAccountMigrationPath);
+            string logPath = Path.Combine(localMachineFolder, strAccountMigrationPath);
 
-            if (!Directory.Exists(strBothMachinePath))
+            if (!Directory.Exists(logPath))
             {
-                Directory.CreateDirectory(strBothMachinePath);
+                Directory.CreateDirectory(logPath);
             }
             // One file per run, named by local time to the second and without an extension.
-            strBothMachinePath = Path.Combine(strBothMachinePath, "Trace_" + System.DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
+            logPath = Path.Combine(logPath, "Trace_" + System.DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
             var ts = new TraceSource("Application Log");
             // Every event is flushed to the file as soon as it is written.
             Trace.AutoFlush = true;
             ts.Switch.Level = SourceLevels.All;
-            ts.Listeners.Add(new TextWriterTraceListener(strBothMachinePath));
+            ts.Listeners.Add(new TextWriterTraceListener(logPath));
             ts.TraceEvent(TraceEventType.Start, 0, string.Format(Obnevio.ITrusteeMigration.Properties.Resources.Trace_Start, DateTime.Now, Environment.UserName, Environment.UserDomainName));
             ts.Flush();
             _traceSource = ts;
