@@ -17,7 +17,7 @@ using static AccountMigration.Tests.TestSupport;
 namespace AccountMigration.Tests
 {
     /// <summary>
-    /// The directory, duplicate-name, account-migration and Forms jobs, on the stand-in server.
+    /// The directory, duplicate-name, account-migration and Forms steps, on the stand-in server.
     /// </summary>
     public class DirectoryMigrationTests : IDisposable
     {

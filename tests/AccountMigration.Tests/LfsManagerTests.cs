@@ -8,7 +8,7 @@ using static AccountMigration.Tests.TestSupport;
 namespace AccountMigration.Tests
 {
     /// <summary>
-    /// The repository server step (job 3); no repository database runs here.
+    /// The repository server step; no repository database runs here.
     /// </summary>
     public class LfsManagerTests
     {
