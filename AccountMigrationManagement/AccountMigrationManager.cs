@@ -300,7 +300,7 @@ namespace AccountMigrationManagement
             {
                 // Each pair of characters becomes one byte, high digit first: a remaining "01A0"
                 // gives { 0x01, 0xA0 }.
-                sidBytes[x] = (byte)((GetHexVal(hex[x << 1]) << 4) + AccountMigrationManager<T>.GetHexVal(hex[(x << 1) + 1]));
+                sidBytes[x] = (byte)((GetHexVal(hex[x << 1]) << 4) + GetHexVal(hex[(x << 1) + 1]));
             }
             return sidBytes;
         }
